@@ -1,0 +1,4 @@
+using System.Windows;
+
+namespace FendeNia;
+public partial class App : Application { }
