@@ -10,9 +10,10 @@ public class Api
 {
     public static string BaseUrl = "https://donate.example/api/";
     /// <summary>
-    /// Case-insensitive matching lets the snake_case reply keys meet these member names as written.
+    /// Case-insensitive matching lets the snake_case reply keys meet these member names as written;
+    /// IncludeFields lets them fill the models' public fields.
     /// </summary>
-    public static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
+    public static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true, IncludeFields = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
     public string Token = "";
     /// <summary>

@@ -113,6 +113,38 @@ public class ApiTests : IDisposable
         await _api.Logout();
     }
 
+    [Fact]
+    public async Task Poll_SendsTheBearerToken_AndFillsEveryValue()
+    {
+        _api.Token = "sess-5";
+        _site.Reply = """
+            {"ok":true,"is_owner":true,"username":"owner","status":{"online":true,"players":3,"max":50},
+             "online":[{"nick":"Steve","group":"star","world":"world","sec":3725,"hp":20,"ping":42}],
+             "fa2":[{"id":1,"mc_nick":"Alex","created_at":"12:00"}],
+             "login_alerts":[{"id":2,"device":"Windows","ip":"127.0.0.1","geo":"Москва","created_at":"12:01"}],
+             "deposits":[{"id":3,"username":"bob","amount":500,"created_at":"12:02"}],
+             "orders":[{"id":4,"minecraft_nick":"Steve","total":299,"status":"paid","created_at":"12:03"}],
+             "tickets":[{"id":5,"username":"bob","subject":"Не выдали","updated_at":"12:04"}]}
+            """;
+        var p = await _api.Poll();
+        Assert.Equal("/api/admin.php?action=app-poll", _site.Last.PathAndQuery);
+        Assert.Equal("Bearer sess-5", _site.Last.Authorization);
+        Assert.Equal((true, true, "owner"), (p.ok, p.is_owner, p.username));
+        Assert.Equal((true, 3, 50), (p.status.online, p.status.players, p.status.max));
+        var op = Assert.Single(p.online);
+        Assert.Equal(("Steve", "star", "world", 3725, 20, 42), (op.nick, op.group, op.world, op.sec, op.hp, op.ping));
+        var f = Assert.Single(p.fa2);
+        Assert.Equal((1, "Alex", "12:00"), (f.id, f.mc_nick, f.created_at));
+        var a = Assert.Single(p.login_alerts);
+        Assert.Equal((2, "Windows", "127.0.0.1", "Москва", "12:01"), (a.id, a.device, a.ip, a.geo, a.created_at));
+        var d = Assert.Single(p.deposits);
+        Assert.Equal((3, "bob", 500, "12:02"), (d.id, d.username, d.amount, d.created_at));
+        var o = Assert.Single(p.orders);
+        Assert.Equal((4, "Steve", 299, "paid", "12:03"), (o.id, o.minecraft_nick, o.total, o.status, o.created_at));
+        var t = Assert.Single(p.tickets);
+        Assert.Equal((5, "bob", "Не выдали", "12:04"), (t.id, t.username, t.subject, t.updated_at));
+    }
+
     // The rules those jobs rest on.
 
     [Theory]
