@@ -408,7 +408,9 @@ public partial class MainWindow : Window
 
     public class Priv
     {
-        public string Id, Name, Desc;
+        public string Id { get; }
+        public string Name { get; }
+        public string Desc { get; }
         public Priv(string id, string n, string d) { Id = id; Name = n; Desc = d; }
     }
 }
