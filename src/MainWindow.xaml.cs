@@ -113,6 +113,7 @@ public partial class MainWindow : Window
             {
                 _twofaToken = r.twofa_token;
                 _loginMode = r.mode;
+                TbCode.Tag = null;
                 TbCode.Visibility = Visibility.Visible;
                 TbCode.Focus();
                 // The "tech" mode hint points to Telegram. Any other mode starts with the PIN,
