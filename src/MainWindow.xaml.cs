@@ -11,6 +11,7 @@ public partial class MainWindow : Window
     private string? _twofaToken;
     private PollData? _last;
     private string _loginMode = "";
+    private int _pollRun;
 
     public MainWindow()
     {
@@ -200,13 +201,14 @@ public partial class MainWindow : Window
         BtnStop.Visibility = p.is_owner ? Visibility.Visible : Visibility.Collapsed;
         Log("Вход выполнен");
         // This is not awaited. The loop keeps running until _loggedIn turns false on logout or an
-        // expired session.
+        // expired session, or until a later sign-in starts a new loop.
         PollLoop();
     }
 
     private async Task PollLoop()
     {
-        while (_loggedIn)
+        var run = ++_pollRun;
+        while (_loggedIn && run == _pollRun)
         {
             try
             {
@@ -246,7 +248,7 @@ public partial class MainWindow : Window
             {
                 // Example: 3725 s is shown as "1ч 2м", and 125 s as "2м".
                 var t = TimeSpan.FromSeconds(op.sec);
-                var up = t.Hours > 0 ? $"{t.Hours}ч {t.Minutes}м" : $"{t.Minutes}м";
+                var up = t.TotalHours >= 1 ? $"{(int)t.TotalHours}ч {t.Minutes}м" : $"{t.Minutes}м";
                 ListOnline.Items.Add($"{op.nick}  ·  {GroupName(op.group)}  ·  {op.world}  ·  {up}  ·  ❤{op.hp}  ·  {op.ping}мс");
             }
             if (p.online.Count == 0) ListOnline.Items.Add("— никого нет —");
@@ -307,8 +309,9 @@ public partial class MainWindow : Window
         catch { }
         // done stays false when the call throws, so a network error is logged as FAIL.
         Log((done ? "OK: " : "FAIL: ") + kind + " #" + id + " → " + (ok ? "да" : "нет"));
-        // Rejecting an owner login alert raises a tray balloon and brings the window forward.
-        if (kind == "login" && !ok) Notify("🚨 ЭТО НЕ Я!", "Все сессии OWNER сброшены!");
+        // A rejection of an owner login alert that the site confirms raises a tray balloon and
+        // brings the window forward.
+        if (kind == "login" && !ok && done) Notify("🚨 ЭТО НЕ Я!", "Все сессии OWNER сброшены!");
     }
 
     /// <summary>
