@@ -65,9 +65,9 @@ public class Api
             r.user = new UserPayload();
             if (ujo.TryGetValue("username", out var un)) r.user.username = un?.ToString();
             if (ujo.TryGetValue("rank", out var rk)) r.user.rank = rk?.ToString();
-            // Only "True" and "1" count here; the string "true" reads as false.
-            if (ujo.TryGetValue("is_admin", out var ia)) r.user.is_admin = (ia?.ToString()=="True"||ia?.ToString()=="1");
-            if (ujo.TryGetValue("is_tech", out var ic)) r.user.is_tech = (ic?.ToString()=="True"||ic?.ToString()=="1");
+            // As for two_factor, the bool, the strings "true" and "1" all count as set.
+            if (ujo.TryGetValue("is_admin", out var ia)) r.user.is_admin = (ia?.ToString()=="True"||ia?.ToString()=="true"||ia?.ToString()=="1");
+            if (ujo.TryGetValue("is_tech", out var ic)) r.user.is_tech = (ic?.ToString()=="True"||ic?.ToString()=="true"||ic?.ToString()=="1");
         }
         return r;
     }
@@ -94,17 +94,19 @@ public class Api
 
     public async Task<PollData> Poll()
     {
-        var s = await PostGet("admin.php?action=app-poll", new Dictionary<string,string>());
-        // A reply that fails to parse gives null instead of throwing, so the caller must check for
-        // null.
+        // A site that can't be reached, or a reply that fails to parse, gives null instead of
+        // throwing, so the caller must check for null.
+        string s;
+        try { s = await PostGet("admin.php?action=app-poll", new Dictionary<string,string>()); } catch { return null; }
         try { return JsonSerializer.Deserialize<PollData>(s, JsonOpts); } catch { return null; }
     }
 
     public async Task<bool> Act(string act)
     {
-        var d = await PostJson<Dictionary<string,object>>("admin.php?action=app-action", new Dictionary<string,string>{ ["act"]=act });
-        // True only when "ok" is present and reads as true, "True" or "1"; a missing key counts as
-        // failure.
+        Dictionary<string,object> d;
+        try { d = await PostJson<Dictionary<string,object>>("admin.php?action=app-action", new Dictionary<string,string>{ ["act"]=act }); } catch { return false; }
+        // True only when "ok" is present and reads as true, "True" or "1"; a missing key, or a site
+        // that can't be reached, counts as failure.
         return d.TryGetValue("ok", out var ok) && (ok?.ToString()=="True"||ok?.ToString()=="1"||ok?.ToString()=="true");
     }
 
@@ -132,11 +134,13 @@ public class Api
 
     /// <summary>
     /// give picks priv-assign or priv-remove. A message wins over an error, and "Готово" is
-    /// returned when neither is present.
+    /// returned when neither is present; a site that can't be reached gives "Ошибка сети: …".
     /// </summary>
     public async Task<string> Priv(string nick, string group, bool give)
     {
-        var d = await PostJson<Dictionary<string,object>>("admin.php?action=" + (give? "priv-assign":"priv-remove"), new Dictionary<string,string>{ ["nick"]=nick, ["group"]=group});
+        Dictionary<string,object> d;
+        try { d = await PostJson<Dictionary<string,object>>("admin.php?action=" + (give? "priv-assign":"priv-remove"), new Dictionary<string,string>{ ["nick"]=nick, ["group"]=group}); }
+        catch (System.Exception ex) { return "Ошибка сети: " + ex.Message; }
         if (d.TryGetValue("message", out var m)) return m?.ToString();
         if (d.TryGetValue("error", out var e)) return e?.ToString();
         return "Готово";

@@ -73,6 +73,8 @@ public class ApiTests : IDisposable
         Assert.False(await _api.Act("stop"));
         _site.Reply = """{"error":"нет прав"}""";
         Assert.False(await _api.Act("lock"));
+        _site.Dispose();
+        Assert.False(await _api.Act("restart"));
     }
 
     [Fact]
@@ -99,6 +101,8 @@ public class ApiTests : IDisposable
         _site.Reply = """{"message":"Снято"}""";
         Assert.Equal("Снято", await _api.Priv("bob", "star", false));
         Assert.Equal(("/api/admin.php?action=priv-remove", "bob", "star"), (_site.Last.PathAndQuery, _site.Last.Form["nick"], _site.Last.Form["group"]));
+        _site.Dispose();
+        Assert.StartsWith("Ошибка сети: ", await _api.Priv("bob", "star", true));
     }
 
     [Fact]
@@ -180,9 +184,11 @@ public class ApiTests : IDisposable
     }
 
     [Fact]
-    public async Task Poll_GivesNullOnAReplyThatIsNotJson()
+    public async Task Poll_GivesNullOnAReplyThatIsNotJson_OrWhenTheSiteIsGone()
     {
         _site.Reply = "<html>502 Bad Gateway</html>";
+        Assert.Null(await _api.Poll());
+        _site.Dispose();
         Assert.Null(await _api.Poll());
     }
 }
