@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Text.Json;
-using Microsoft.Win32;
 
 namespace FendeNia;
 
