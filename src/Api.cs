@@ -49,16 +49,16 @@ public class Api
     {
         // Values arrive as JsonElement, so each field is read through ToString and compared as
         // text.
-        var d2 = await PostJson<Dictionary<string,object>>("auth.php?action=login", new Dictionary<string,string>{ ["username"]=username,["password"]=password});
+        var d = await PostJson<Dictionary<string,object>>("auth.php?action=login", new Dictionary<string,string>{ ["username"]=username,["password"]=password});
         var r = new LoginResult();
-        if (d2.TryGetValue("token", out var tok)) r.token = tok?.ToString();
+        if (d.TryGetValue("token", out var tok)) r.token = tok?.ToString();
         // A JSON true gives "True" through ToString, so the bool, the strings "true" and "1" all
         // count as set.
-        if (d2.TryGetValue("two_factor", out var tf)) r.two_factor = (tf?.ToString()=="True"||tf?.ToString()=="true"||tf?.ToString()=="1");
-        if (d2.TryGetValue("twofa_token", out var ftok)) r.twofa_token = ftok?.ToString();
-        if (d2.TryGetValue("mode", out var mode)) r.mode = mode?.ToString();
-        if (d2.TryGetValue("error", out var err)) r.error = err?.ToString();
-        if (d2.TryGetValue("user", out var u) && u != null) {
+        if (d.TryGetValue("two_factor", out var tf)) r.two_factor = (tf?.ToString()=="True"||tf?.ToString()=="true"||tf?.ToString()=="1");
+        if (d.TryGetValue("twofa_token", out var ftok)) r.twofa_token = ftok?.ToString();
+        if (d.TryGetValue("mode", out var mode)) r.mode = mode?.ToString();
+        if (d.TryGetValue("error", out var err)) r.error = err?.ToString();
+        if (d.TryGetValue("user", out var u) && u != null) {
             // ToString on the nested element yields its raw JSON, which is parsed again as its own
             // map.
             var ujo = JsonSerializer.Deserialize<Dictionary<string,object>>(u.ToString(), JsonOpts);
@@ -67,7 +67,7 @@ public class Api
             if (ujo.TryGetValue("rank", out var rk)) r.user.rank = rk?.ToString();
             // As for two_factor, the bool, the strings "true" and "1" all count as set.
             if (ujo.TryGetValue("is_admin", out var ia)) r.user.is_admin = (ia?.ToString()=="True"||ia?.ToString()=="true"||ia?.ToString()=="1");
-            if (ujo.TryGetValue("is_tech", out var ic)) r.user.is_tech = (ic?.ToString()=="True"||ic?.ToString()=="true"||ic?.ToString()=="1");
+            if (ujo.TryGetValue("is_tech", out var it)) r.user.is_tech = (it?.ToString()=="True"||it?.ToString()=="true"||it?.ToString()=="1");
         }
         return r;
     }
