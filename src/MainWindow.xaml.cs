@@ -135,7 +135,7 @@ public partial class MainWindow : Window
         BtnLogin.IsEnabled = true;
     }
 
-    private async void SaveToken()
+    private void SaveToken()
     {
         // Write errors are swallowed, so a failed save only means no automatic sign-in next time.
         try { Directory.CreateDirectory(Path.GetDirectoryName(TokenPath)!); File.WriteAllText(TokenPath, _api.Token ?? ""); } catch { }
@@ -369,7 +369,7 @@ public partial class MainWindow : Window
         Log(await _api.Priv(nick, id, false));
     }
 
-    private async void BtnPrivGo_Click(object sender, RoutedEventArgs e) { TbPrivNick.Focus(); }
+    private void BtnPrivGo_Click(object sender, RoutedEventArgs e) { TbPrivNick.Focus(); }
 
     private async void BtnLogout_Click(object sender, RoutedEventArgs e)
     {
