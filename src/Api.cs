@@ -96,9 +96,12 @@ public class Api
     {
         // A site that can't be reached, or a reply that fails to parse, gives null instead of
         // throwing, so the caller must check for null.
-        string s;
-        try { s = await PostGet("admin.php?action=app-poll", new Dictionary<string,string>()); } catch { return null; }
-        try { return JsonSerializer.Deserialize<PollData>(s, JsonOpts); } catch { return null; }
+        try
+        {
+            var s = await PostGet("admin.php?action=app-poll", new Dictionary<string,string>());
+            return JsonSerializer.Deserialize<PollData>(s, JsonOpts);
+        }
+        catch { return null; }
     }
 
     public async Task<bool> Act(string act)
